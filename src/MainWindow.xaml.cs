@@ -1,4 +1,4 @@
-using Pelmelix.Gmod.Gmad;
+using Morten.Gmod.Gmad;
 using System;
 using System.Collections.Generic;
 using System.IO;
