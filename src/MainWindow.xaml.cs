@@ -166,10 +166,10 @@ namespace GmadExtractor
                 this.Dispatcher.Invoke((Action)delegate()
                 {
                     subPathAgg = string.Empty;
-                    foreach (string path in fileEntry.Name.Split(new char[] { '\\' }))
+                    foreach (string path in fileEntry.Name.Split(new char[] { '/' }))
                     {
                         // Keys are cumulative paths with a trailing backslash, e.g.
-                        // "lua\autorun\init.lua" yields "lua\", "lua\autorun\" and
+                        // "lua/autorun/init.lua" yields "lua\", "lua\autorun\" and
                         // "lua\autorun\init.lua\", so a folder and a file of the same name never
                         // share a key.
                         subPathAgg += path + '\\';
@@ -189,7 +189,7 @@ namespace GmadExtractor
                             // Only the last segment gets the entry; folder nodes keep a null
                             // FileEntry, which is how the context menu and preview tell folders
                             // from files.
-                            if (subPathAgg.Trim('\\') == fileEntry.Name) {
+                            if (subPathAgg.Trim('\\') == fileEntry.Name.Replace('/', '\\')) {
                                fe = fileEntry;
                             }
                             if (lastNode == null)
