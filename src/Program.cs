@@ -123,12 +123,11 @@ namespace GmadExtractor
                                 // every name starts and ends with.
                                 validator = filter.Trim('*');
 
-                                // With wildcards at both ends, the text only has to be a prefix or
-                                // a suffix of the name, not a substring anywhere in it: "*ab*"
-                                // accepts "abc.lua" but not "xaby".
+                                // With wildcards at both ends, the text may stand anywhere in the
+                                // name: "*ab*" accepts "abc.lua" and "xaby".
                                 if (filter.StartsWith("*") && filter.EndsWith("*"))
                                 {
-                                    if (!filename.StartsWith(validator) && !filename.EndsWith(validator))
+                                    if (!filename.Contains(validator))
                                     {
                                         deny = true;
                                     }

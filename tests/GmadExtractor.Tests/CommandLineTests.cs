@@ -76,6 +76,9 @@ public class CommandLineTests : IDisposable
         Assert.Equal(new[] { "init.lua", "readme.txt" },
             Directory.GetFileSystemEntries(Path.Combine(folder, "out")).Select(Path.GetFileName).Order());
         Assert.Equal(TestArchive.Files[0].Data, File.ReadAllBytes(Path.Combine(folder, "out", "init.lua")));
+
+        // Wildcards at both ends match the text anywhere in the name.
+        Assert.Contains("Extracting readme.txt... OK", Run("-archive=addon.gma", "-out=contains", "-filter=*EADM*"));
     }
 
     [Fact]
