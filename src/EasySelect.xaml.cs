@@ -114,7 +114,8 @@ namespace GmadExtractor
 
         private void OnAddonsSelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            string description = this.SelectedItem.Description;
+            // Nothing is selected when the selection is cleared; the description is then emptied.
+            string description = this.SelectedItem == null ? string.Empty : this.SelectedItem.Description;
 
             RichTextBoxHelper.SetRichTextBoxTextWithHyperlinks(fullDescription, description);
         }
