@@ -70,11 +70,11 @@ namespace GmadExtractor
 
                 // Search for an URL until one of these characters is hit
                 String searchString = Environment.NewLine;
-                // The link runs up to the next line break if any remains, otherwise up to the next
-                // space.
+                // The link runs up to the next line break or the next space, whichever comes first.
                 nextNewLineIndex = description.IndexOf(searchString, currentDescriptionIndex);
+                int nextSpaceIndex = description.IndexOf(" ", currentDescriptionIndex);
 
-                if (nextNewLineIndex < 0)
+                if (nextNewLineIndex < 0 || (nextSpaceIndex > -1 && nextSpaceIndex < nextNewLineIndex))
                 {
                     searchString = " ";
                     nextNewLineIndex = description.IndexOf(searchString, currentDescriptionIndex);
