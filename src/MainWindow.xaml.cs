@@ -357,7 +357,8 @@ namespace GmadExtractor
                 
                 bool wasCancelled = false;
                 // Closing the progress window, by the user or at the end of the thread, cancels
-                // the extraction; the worker reads wasCancelled to skip writing addon.txt.
+                // the extraction; the worker reads wasCancelled to skip writing addon.txt, and a
+                // failed extraction sets it too.
                 extractingWindow.Closed += delegate(object param0, EventArgs param1)
                 {
                     this.Dispatcher.Invoke((Action)delegate()
@@ -385,6 +386,8 @@ namespace GmadExtractor
                     }
                     catch (Exception ex)
                     {
+                        wasCancelled = true;
+                        currentArchive.ExtractionProgress -= progress;
                         currentArchive.FileExtracting -= extracting;
                         currentArchive.FileExtracted -= extracted;
                         this.Dispatcher.Invoke((Action)delegate()
@@ -503,7 +506,7 @@ namespace GmadExtractor
 
             WinForms.SaveFileDialog dialog = new WinForms.SaveFileDialog();
             dialog.Title = "Extract " + Path.GetFileName(file.Name) + "...";
-            string ext = Path.GetExtension(file.Name).ToUpper().Substring(1);
+            string ext = Path.GetExtension(file.Name).ToUpper().TrimStart('.');
             // For "model.mdl" this gives "MDL files|*.mdl|All files (*.*)|*.*".
             dialog.Filter = ext.ToUpper() + " files|*." + ext.ToLower() + "|All files (*.*)|*.*";
             dialog.FileName = Path.GetFileName(file.Name);
