@@ -77,7 +77,7 @@ namespace GmadExtractor
                 if (nextNewLineIndex < 0 || (nextSpaceIndex > -1 && nextSpaceIndex < nextNewLineIndex))
                 {
                     searchString = " ";
-                    nextNewLineIndex = description.IndexOf(searchString, currentDescriptionIndex);
+                    nextNewLineIndex = nextSpaceIndex;
                 }
 
                 if (nextNewLineIndex < 0)
