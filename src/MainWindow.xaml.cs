@@ -359,7 +359,7 @@ namespace GmadExtractor
                 // Closing the progress window, by the user or at the end of the thread, cancels
                 // the extraction; the worker reads wasCancelled to skip writing addon.txt, and a
                 // failed extraction sets it too.
-                extractingWindow.Closed += delegate(object param0, EventArgs param1)
+                extractingWindow.Closed += delegate(object sender2, EventArgs e2)
                 {
                     this.Dispatcher.Invoke((Action)delegate()
                     {
@@ -535,8 +535,8 @@ namespace GmadExtractor
         }
         private void OnAboutButtonClick(object sender, RoutedEventArgs e)
         {
-            AboutWindow hai = new AboutWindow();
-            hai.ShowDialog();
+            AboutWindow about = new AboutWindow();
+            about.ShowDialog();
         }
         private void OnExitButtonClick(object sender, RoutedEventArgs e)
         {

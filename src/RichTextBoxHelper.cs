@@ -23,7 +23,7 @@ namespace GmadExtractor
             Paragraph par = new Paragraph();
 
             int currentDescriptionIndex = 0;
-            int nextNewLineIndex = 0;
+            int linkEndIndex = 0;
 
             // Because of the appended space, a separator is always found below, so the loop ends
             // only through the break.
@@ -71,56 +71,56 @@ namespace GmadExtractor
                 // Search for an URL until one of these characters is hit
                 String searchString = Environment.NewLine;
                 // The link runs up to the next line break or the next space, whichever comes first.
-                nextNewLineIndex = description.IndexOf(searchString, currentDescriptionIndex);
+                linkEndIndex = description.IndexOf(searchString, currentDescriptionIndex);
                 int nextSpaceIndex = description.IndexOf(" ", currentDescriptionIndex);
 
-                if (nextNewLineIndex < 0 || (nextSpaceIndex > -1 && nextSpaceIndex < nextNewLineIndex))
+                if (linkEndIndex < 0 || (nextSpaceIndex > -1 && nextSpaceIndex < linkEndIndex))
                 {
                     searchString = " ";
-                    nextNewLineIndex = nextSpaceIndex;
+                    linkEndIndex = nextSpaceIndex;
                 }
 
-                if (nextNewLineIndex < 0)
+                if (linkEndIndex < 0)
                 {
                     // If we didn't find anything, use the description's length
-                    nextNewLineIndex = description.Length - currentDescriptionIndex;
+                    linkEndIndex = description.Length - currentDescriptionIndex;
                 }
 
-                String linkContent = description.Substring(currentDescriptionIndex, nextNewLineIndex - currentDescriptionIndex) + searchString;
+                String linkContent = description.Substring(currentDescriptionIndex, linkEndIndex - currentDescriptionIndex) + searchString;
 
                 Uri uri = null;
 
                 // Use a try/catch statement since some URLs are weird, etc.
-                Hyperlink hypdo = null;
+                Hyperlink hyperlink = null;
 
                 try
                 {
                     uri = new Uri(linkContent.Trim());
 
-                    hypdo = new Hyperlink(new Run(linkContent));
+                    hyperlink = new Hyperlink(new Run(linkContent));
 
-                    hypdo.NavigateUri = uri;
+                    hyperlink.NavigateUri = uri;
 
                     // Capture double-clicks instead
-                    hypdo.MouseLeftButtonDown += (sender2, e2) =>
+                    hyperlink.MouseLeftButtonDown += (sender2, e2) =>
                         {
                             if (e2.ClickCount == 2)
                             {
                                 // Process.Start hands the address to the shell, which opens it
                                 // with the default handler.
-                                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(hypdo.NavigateUri.ToString()));
+                                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(hyperlink.NavigateUri.ToString()));
                             }
                         };
                 }
                 catch (Exception )
                 {
                     uri = null;
-                    hypdo = null;
+                    hyperlink = null;
                 }
 
-                if (hypdo != null)
+                if (hyperlink != null)
                 {
-                    currentInline = hypdo;
+                    currentInline = hyperlink;
                 }
                 else
                 {
@@ -136,7 +136,7 @@ namespace GmadExtractor
                 // Increment the current index
                 currentDescriptionIndex += linkContent.Length;
 
-            } while (nextNewLineIndex > -1);
+            } while (linkEndIndex > -1);
 
             // Add the paragraph to the RichTextBox
             richTextBox.Document.Blocks.Add(par);
