@@ -16,7 +16,7 @@ namespace GmadExtractor
             // Windows Forms Application class.
             this.Title = "About " + System.Windows.Forms.Application.ProductName;
 
-            productName.Text = System.Windows.Forms.Application.ProductName + " v" + System.Windows.Forms.Application.ProductVersion.ToString();
+            productName.Text = System.Windows.Forms.Application.ProductName + " v" + System.Windows.Forms.Application.ProductVersion;
         }
 
         private void OnCloseButtonClick(object sender, RoutedEventArgs e)

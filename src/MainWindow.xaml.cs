@@ -126,9 +126,8 @@ namespace GmadExtractor
                 return;
             }
 
-            // The cast to FileEntry selects the constructor overload; the null entry makes the
-            // root act as a folder in the context menu.
-            FileEntryTreeViewItem rootItem = new FileEntryTreeViewItem((FileEntry)null, true);
+            // The null entry makes the root act as a folder in the context menu.
+            FileEntryTreeViewItem rootItem = new FileEntryTreeViewItem(null, true);
             rootItem.Name = "ROOT";
             rootItem.Header = Path.GetFileName(currentArchive.FileName);
 
@@ -181,7 +180,7 @@ namespace GmadExtractor
                             // A key of a single segment such as "lua\" splits into two parts, so
                             // this node is top-level and must be added to the tree itself, not
                             // under the node left over from the previous entry.
-                            if (subPathAgg.Split(new string[] { '\\'.ToString() }, StringSplitOptions.None).Length == 2)
+                            if (subPathAgg.Split('\\').Length == 2)
                             {
                                 lastNode = null;
                             }

@@ -18,7 +18,7 @@ namespace GmadExtractor
         private static void Main()
         {
             string name = Application.ProductName;
-            string version = "v" + Application.ProductVersion.ToString();
+            string version = "v" + Application.ProductVersion;
 
             string appTitle = name + " " + version;
             Console.Title = appTitle;
@@ -195,8 +195,7 @@ namespace GmadExtractor
         {
             // Floors the parsed value before converting, so "2.9" gives 2 and "-2.1" gives -3.
             // Values beyond the int range make Convert throw.
-            int value = Convert.ToInt32(Math.Floor(GetCommandLineArgumentDouble(name, def)));
-            return value;
+            return Convert.ToInt32(Math.Floor(GetCommandLineArgumentDouble(name, def)));
         }
 
         private static double GetCommandLineArgumentDouble(string name, double def)
