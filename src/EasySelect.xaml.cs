@@ -159,7 +159,7 @@ namespace GmadExtractor
                 }
                 catch (Exception)
                 {
-                    MessageBox.Show("The specified archive is invalid.", "Error!", MessageBoxButton.OK, MessageBoxImage.Hand);
+                    MessageBox.Show("The specified archive is invalid.", "Error!", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }
         }

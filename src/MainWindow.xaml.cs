@@ -29,7 +29,7 @@ namespace GmadExtractor
 
         private static void ShowInfo(string message)
         {
-            MessageBox.Show(message, "Success!", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+            MessageBox.Show(message, "Success!", MessageBoxButton.OK, MessageBoxImage.Information);
         }
         private static void ShowError(string message)
         {
